@@ -19,6 +19,7 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Security.AccessControl;
 using System.Runtime.InteropServices;
+using System.Configuration;
 
 namespace launcherUpdate
 {
@@ -53,8 +54,10 @@ namespace launcherUpdate
         object errorLock = new object();
         Boolean closingLauncher = false;
 
-        string launcherUrl = "http://download.example/games/global_releases/version/0.json";
-        string launcherUpdateUrl = "https://updates.example/launcher/";
+        // App.config's appSettings may point these at other servers
+        string launcherUrl = ConfigurationManager.AppSettings["launcherUrl"] ?? "http://download.example/games/global_releases/version/0.json";
+        string launcherUpdateUrl = ConfigurationManager.AppSettings["launcherUpdateUrl"] ?? "https://updates.example/launcher/";
+        string launcherInfoUrl = ConfigurationManager.AppSettings["launcherInfoUrl"] ?? @"https://info.example/unilogin/launcherinfo.php";
 
         string currentJsonVersion = "1.0";
         double totalLauncherUpdateInstallerBytesReceived = 0;
@@ -414,7 +417,7 @@ namespace launcherUpdate
                     actionNot.errorCount++;
 
                     string encData = encodeLauncherInfoString(actionNot.data);
-                    String url = @"https://info.example/unilogin/launcherinfo.php";
+                    String url = launcherInfoUrl;
                     this.downloadActionNotificationStringAsync(url, "p=" + encData, actionNot.id);
                 }
             }
@@ -465,7 +468,7 @@ namespace launcherUpdate
             // Send first pending Action
             pendingAction.state = 6; //Started
             string encData = encodeLauncherInfoString(pendingAction.data);
-            String url = @"https://info.example/unilogin/launcherinfo.php";
+            String url = launcherInfoUrl;
             this.downloadActionNotificationStringAsync(url, "p=" + encData, pendingAction.id);
         }
 
@@ -880,6 +883,7 @@ namespace launcherUpdate
             releaseFilesToDownload = new List<GameJsonClass.ReleaseFile>();
             filesCount = getUpdateFilesList(lastGameVersionJson, installedGameJson, releaseFilesToDownload, ref totalBytesToDownload);
 
+            downloader.DownloadDirectory = folderInstallerGame;
             addFilesToDownloader(downloader, releaseFilesToDownload, saveFileList, ref bytesInFileList, ref skippedBytes);
             downloader.TotalBytesToDownload = totalBytesToDownload - skippedBytes;
 
@@ -902,7 +906,6 @@ namespace launcherUpdate
                 downloader.ResumableDownloadError +=
                 new EventHandler<DownloadErrorEventArgs>(this.OnDownloadError);
 
-                downloader.DownloadDirectory = folderInstallerGame;
                 downloader.DownloadType = 1; // Update
                 showMessage(launcherUpdate.lang.StringResources.updating);
 
@@ -1138,6 +1141,7 @@ namespace launcherUpdate
                             releaseFilesToDownload = new List<GameJsonClass.ReleaseFile>();
                             getNewInstallFilesList(gameJson, releaseFilesToDownload, ref totalBytesToDownload);
 
+                            downloader.DownloadDirectory = folderInstallerGame;
                             addFilesToDownloader(downloader, releaseFilesToDownload, false, ref bytesInFileList, ref skippedBytes);
 
                             downloader.TotalBytesToDownload = totalBytesToDownload - skippedBytes;
@@ -1167,7 +1171,6 @@ namespace launcherUpdate
                             downloader.ResumableDownloadError +=
                             new EventHandler<DownloadErrorEventArgs>(this.OnDownloadError);
 
-                            downloader.DownloadDirectory = folderInstallerGame;
                             showMessage(launcherUpdate.lang.StringResources.installing);
                             downloader.DownloadType = 0; // New installation
                             downloader.GameId = 0;
@@ -1425,6 +1428,11 @@ namespace launcherUpdate
 
             changeProgressBar(downloadProgress);
 
+            if (showFiles)
+            {
+                lblFile.Text = e.FileName;
+                lblFile.Left = this.Width / 2 - lblFile.Width / 2;
+            }
 
             // If 200 millisecond passed since last UI Update then force update
             if (lastUIForcedUpdate.AddMilliseconds(200) <= DateTime.Now)

@@ -831,6 +831,7 @@ namespace launcherUpdate.Downloader
             ev.TotalBytesDownloaded = totalBytesDownloaded;
             ev.TotalBytesToDownload = TotalBytesToDownload;
             ev.isCache = e.isCache;
+            ev.FileName = fileName;
             
             this.OnResumableDownloadProgress(ev);
 
@@ -942,12 +943,12 @@ namespace launcherUpdate.Downloader
             {
                 string localFileNew;
 
-                // Part 1 writes to the target name itself and later parts go to "<name>.idc.<n>",
+                // Part 1 writes to the target name itself and later parts go to "<name>.ralmetec.<n>",
                 // which is what the joiner appends onto part 1.
                 if (j == 1)
                     localFileNew = localFile;
                 else
-                    localFileNew = localFile + ".idc." + j.ToString();
+                    localFileNew = localFile + ".ralmetec." + j.ToString();
 
                 FirstByteToDownload = (j - 1) * bigFilePartMaximumLength;
 

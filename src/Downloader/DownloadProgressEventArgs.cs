@@ -12,5 +12,6 @@ namespace launcherUpdate.Downloader
     public double TotalBytesToDownload { get; set; }
     public double BytesDownloaded { get; set; }
     public bool isCache { get; set; }
+    public string FileName { get; set; }
   }
 }
