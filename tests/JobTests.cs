@@ -26,6 +26,7 @@ namespace launcherUpdate.Tests
         public void Dispose()
         {
             stopLauncher();
+            Directory.Delete(work, true);
         }
 
         static void stopLauncher()

@@ -24,14 +24,15 @@ namespace launcherUpdate
             {
                 // Under Mono a process is named after the runtime's file, so the updater's
                 // Process.GetProcessesByName would not find the launcher: it runs again through a
-                // copy of the runtime that bears the launcher's name.
+                // copy of the runtime that bears the launcher's name, and waits for it, so that
+                // it is reaped when it ends.
                 string namedRuntime = Path.Combine(Path.GetTempPath(), "launcher-stand-in", name);
                 if (!File.Exists(namedRuntime))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(namedRuntime));
                     File.Copy(runtime, namedRuntime);
                 }
-                Process.Start(namedRuntime, string.Join(" ", new[] { self.Location }.Concat(args).Select(arg => "\"" + arg + "\"")));
+                Process.Start(namedRuntime, string.Join(" ", new[] { self.Location }.Concat(args).Select(arg => "\"" + arg + "\""))).WaitForExit();
                 return;
             }
 
