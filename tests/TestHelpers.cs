@@ -52,14 +52,13 @@ namespace launcherUpdate.Tests
     {
         readonly Process process;
         public readonly string BaseUrl;
-        public readonly string Log;
 
         public StubServer(string folder, int port)
         {
             BaseUrl = "http://127.0.0.1:" + port + "/";
-            Log = Path.Combine(folder, "..", "server-" + port + ".log");
+            string log = Path.Combine(folder, "..", "server-" + port + ".log");
             string exe = Path.Combine(Paths.Root, "stubs", "UpdateServer", "bin", "Debug", "net48", "UpdateServer.exe");
-            process = Process.Start("mono", "\"" + exe + "\" \"" + folder + "\" " + port + " \"" + Log + "\"");
+            process = Process.Start("mono", "\"" + exe + "\" \"" + folder + "\" " + port + " \"" + log + "\"");
             Paths.WaitForPort(port);
         }
 
