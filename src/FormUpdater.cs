@@ -48,7 +48,7 @@ namespace launcherUpdate
 
         int currentSecond = -1;
         int contadorBoton = 0;
-        String dbFile = "gamedata.db";
+        String dbFile = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "gamedata.db");
         String folderInstallerGame = "";
         int numError = 0;
         object errorLock = new object();
@@ -599,7 +599,7 @@ namespace launcherUpdate
 
                 // launcher parameters
                 string commandLineArguments = getCommandLineArguments();
-                Process.Start(strFileName, commandLineArguments);
+                Process.Start(folderInstallerGame + strFileName, commandLineArguments);
 
             }
             else
@@ -754,7 +754,7 @@ namespace launcherUpdate
         {
             // Moves previous DB to other filename and open it to get the content
 
-            string jsonOld = "gamedata00.db";
+            string jsonOld = Path.Combine(Path.GetDirectoryName(dbFile), "gamedata00.db");
             try
             {
 
@@ -1512,8 +1512,10 @@ namespace launcherUpdate
                 errorNumber = numError;
                 numError++;
             }
-            if (errorNumber != -1)
+            if (errorNumber == 0)
             {
+                // The run is cancelled, so a completion that still follows is no success.
+                downloader.ResumableDownloadCompleted -= new EventHandler(this.OnDownloadCompleted);
                 downloader.cancelarDescarga();
                 showMessageAndCloseUpdater(launcherUpdate.lang.StringResources.downloadError +
                     "(" + e.ErrorId + ":" + e.Description + ")",

@@ -56,6 +56,29 @@ namespace launcherUpdate.Tests
         }
 
         /// <summary>
+        /// Runs the run folder's launcherUpdate.exe from another working folder, as a protocol
+        /// handler may, against what start.sh left in www/, and returns the server's log.
+        /// </summary>
+        string[] startFromWorkFolder(int port)
+        {
+            using (new StubServer(Path.Combine(work, "www"), port))
+            {
+                ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(run, "launcherUpdate.exe") + "\"");
+                info.UseShellExecute = false;
+                info.WorkingDirectory = work;
+                using (Process updater = Process.Start(info))
+                {
+                    if (!updater.WaitForExit(120000))
+                    {
+                        updater.Kill();
+                        Assert.Fail("launcherUpdate did not end when started from " + work);
+                    }
+                }
+            }
+            return File.ReadAllLines(Path.Combine(work, "server-" + port + ".log"));
+        }
+
+        /// <summary>
         /// Waits until the stand-in's log has that many lines that start so, and returns the log.
         /// </summary>
         static string[] waitForLog(string log, string start, int count)
@@ -133,7 +156,7 @@ namespace launcherUpdate.Tests
 
         /// <summary>
         /// The second start also moves the database of the first to gamedata00.db and copies it
-        /// into a gamedata.db of the current layout.
+        /// into a gamedata.db of the current layout. The last start is from another folder.
         /// </summary>
         [Fact]
         public void UpToDateStartsOrRestartsTheLauncherWithoutDownloading()
@@ -158,6 +181,11 @@ namespace launcherUpdate.Tests
 
             Assert.Empty(filesFetchedLast());
             Assert.Equal(3, waitForLog(log, "started:", 3).Count(line => line.StartsWith("started:")));
+            stopLauncher();
+
+            Assert.DoesNotContain(startFromWorkFolder(18743), line => line.StartsWith("GET /files/"));
+            Assert.False(File.Exists(Path.Combine(work, "gamedata.db")));
+            Assert.Equal(4, waitForLog(log, "started:", 4).Count(line => line.StartsWith("started:")));
         }
 
         [Fact]

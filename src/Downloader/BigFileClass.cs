@@ -117,9 +117,9 @@ namespace launcherUpdate.Downloader
       if (file2.Length == 0)
         return;
 
+      BinaryReader reader = new BinaryReader(File.OpenRead(file2));
       bw = new BinaryWriter(File.OpenWrite(file1));
       bw.Seek(0, SeekOrigin.End);
-      BinaryReader reader = new BinaryReader(File.OpenRead(file2));
 
       int count;
       byte[] buffer = new byte[1048576];
@@ -172,9 +172,9 @@ namespace launcherUpdate.Downloader
       if (file2.Length == 0)
         return;
 
+      reader = new BinaryReader(File.OpenRead(file2));
       bw = new BinaryWriter(File.OpenWrite(file1));
       bw.Seek(0, SeekOrigin.End);
-      reader = new BinaryReader(File.OpenRead(file2));
       byte[] buffer = new byte[1048576];
 
       for (count = 1; count > 0; )
@@ -306,7 +306,8 @@ namespace launcherUpdate.Downloader
         else
         {
           PartialJoinEventArgs eventProgress = new PartialJoinEventArgs();
-          eventProgress.FilesJoined = newPartNumber - 1;
+          // Parts 2 up to newPartNumber - 1 are already appended.
+          eventProgress.FilesJoined = newPartNumber - 2;
           // Part 1 is the base file, so only parts - 1 pieces are counted as joined.
           eventProgress.TotalFiles = parts - 1;
           OnFileJoinerProgress(eventProgress);

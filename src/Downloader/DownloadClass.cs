@@ -117,8 +117,8 @@ namespace launcherUpdate.Downloader
 
                 FileToDownloadClass fichero = null;
 
-                // A null list means clearFilesList already ran after completion, so this is
-                // treated like an empty queue.
+                // clearFilesList leaves an empty list for the next run, so the list is not null
+                // after initializeDownload. A null list would be treated like an empty queue.
                 if (filesToDownloadList == null)
                 {
                     for (int i = 0; i < downloaders.Count(); i++)
@@ -339,7 +339,8 @@ namespace launcherUpdate.Downloader
 
         /// <summary>
         /// Only one run at a time: the state changes 0 to 1 under the lock, and any later call gets
-        /// error 712 until completion sets the state back to 0.
+        /// error 712 until completion, a failed start or a start with no files sets the state back
+        /// to 0.
         /// </summary>
         public void comenzarDescarga()
         {
@@ -380,6 +381,7 @@ namespace launcherUpdate.Downloader
                     e = new DownloadErrorEventArgs();
                     e.ErrorId = 701;
                     e.Description = "Total amount of files bytes (" + calculatedTotalBytesToDownload.ToString() + ") doesn't match full size (" + totalBytesToDownload + ")";
+                    state = 0;
                     this.OnResumableDownloadError(e);
                     return;
                 }
@@ -402,6 +404,7 @@ namespace launcherUpdate.Downloader
                     // Only the first repeated target is reported, and the run stops before any
                     // slot is filled or any byte counter is reset.
                     e.Description = "File " + nombreFichero + " is repeated";
+                    state = 0;
                     this.OnResumableDownloadError(e);
                     return;
                 }
@@ -423,6 +426,8 @@ namespace launcherUpdate.Downloader
                     filesDownloadCompleted();
 
             }
+            else
+                state = 0;
         }
 
         /// <summary>
@@ -456,27 +461,28 @@ namespace launcherUpdate.Downloader
         }
 
         /// <summary>
-        /// Every file goes back to pending, including ones already finished, which the downloader
-        /// reports as complete (code 2) when the local file is full. The loop then tries to fill
-        /// each of the processesUsed slots.
+        /// The paused downloaders are freed and every file goes back to pending, including ones
+        /// already finished, which the downloader reports as complete (code 2) when the local file
+        /// is full. The slots are then filled as comenzarDescarga fills them.
         /// </summary>
         public void continuarDescarga()
         {
 
             lock (descargaLock)
             {
+                liberarDescargadores();
                 for (int i = 0; i < filesToDownloadList.Count; i++)
                 {
                     filesToDownloadList[i].State = 0;
                 }
 
-                for (int i = 0; i < processesUsed; i++)
+                int descargador_retorno = asignarDescargador();
+                while (descargador_retorno >= 0)
                 {
-                    int descargador_retorno = asignarDescargador();
-                    if (descargador_retorno == -4)
-                        filesDownloadCompleted();
-
+                    descargador_retorno = asignarDescargador();
                 }
+                if (descargador_retorno == -4)
+                    filesDownloadCompleted();
 
             }
         }
@@ -645,9 +651,9 @@ namespace launcherUpdate.Downloader
                 if (file2.Length == 0)
                     return;
 
+                BinaryReader reader = new BinaryReader(File.OpenRead(file2));
                 BinaryWriter writer = new BinaryWriter(File.OpenWrite(file1));
                 writer.Seek(0, SeekOrigin.End);
-                BinaryReader reader = new BinaryReader(File.OpenRead(file2));
 
                 int bytesRead;
                 byte[] buffer = new byte[1048576];
@@ -806,8 +812,9 @@ namespace launcherUpdate.Downloader
         }
 
         /// <summary>
-        /// The slot is freed but the file is not put back to pending, and no refill is started from
-        /// here.
+        /// The slot is freed and the file is not put back to pending. As with a download that fails
+        /// to start, the run goes on: the free slots are refilled and completion follows the last
+        /// file.
         /// </summary>
         private void downloader_OnDownloadError(object sender, ResumableDownloadErrorEventArgs e)
         {
@@ -818,6 +825,15 @@ namespace launcherUpdate.Downloader
             ev.ErrorId = e.ErrorId;
             ev.Description = e.Description;
             this.OnResumableDownloadError(ev);
+
+            int resultado = asignarDescargador();
+            while (resultado >= 0)
+            {
+                resultado = asignarDescargador();
+            }
+
+            if (resultado == -4)
+                filesDownloadCompleted();
         }
 
         private void downloader_OnBytesReceived(object sender, ResumableDownloadProgressEventArgs e)
@@ -862,13 +878,16 @@ namespace launcherUpdate.Downloader
         public void clearFilesList()
         {
             this.filesToDownloadList.Clear();
-            this.filesToDownloadList = null;
+            this.filesToDownloadList = new List<FileToDownloadClass>();
+            this.calculatedTotalBytesToDownload = 0;
+            this.bytesCorrectedFromBigFile = 0;
         }
 
         public void clearBigFilesList()
         {
             this.bigFilesList.Clear();
             this.bigFilesList = null;
+            this.filesToJoin = 0;
         }
 
         /// <summary>
@@ -934,9 +953,9 @@ namespace launcherUpdate.Downloader
 
             if (correccionFicheros > 0)
             {
-                // This value is set for this file only, and comenzarDescarga subtracts it from the
-                // expected total.
-                this.bytesCorrectedFromBigFile = bytesLocalFile - (bytesLocalFile % bigFilePartMaximumLength);
+                // The skipped bytes of every big file add up here, and comenzarDescarga subtracts
+                // them from the expected total.
+                this.bytesCorrectedFromBigFile += bytesLocalFile - (bytesLocalFile % bigFilePartMaximumLength);
             }
 
             for (int j = 1 + correccionFicheros; j <= PartsNumber; j++)
