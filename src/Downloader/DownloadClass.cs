@@ -117,8 +117,8 @@ namespace launcherUpdate.Downloader
 
                 FileToDownloadClass fichero = null;
 
-                // clearFilesList leaves an empty list for the next run, so the list is not null
-                // after initializeDownload. A null list would be treated like an empty queue.
+                // clearFilesList empties the list in place for the next run, so the list is not
+                // null after initializeDownload. A null list would be treated like an empty queue.
                 if (filesToDownloadList == null)
                 {
                     for (int i = 0; i < downloaders.Count(); i++)
@@ -258,6 +258,22 @@ namespace launcherUpdate.Downloader
         }
 
         /// <summary>
+        /// Slots are filled one call at a time until no slot is free or nothing is pending. When
+        /// nothing is pending and every slot is free, the run is complete.
+        /// </summary>
+        private void asignarDescargadores()
+        {
+            int resultado = asignarDescargador();
+            while (resultado >= 0)
+            {
+                resultado = asignarDescargador();
+            }
+
+            if (resultado == -4)
+                filesDownloadCompleted();
+        }
+
+        /// <summary>
         /// Sends the bytes gathered from files already on disk as one progress event flagged
         /// isCache, then zeroes the gathered amount. Nothing is sent when the amount is 0.
         /// </summary>
@@ -346,7 +362,6 @@ namespace launcherUpdate.Downloader
         {
             bool sacarError = true;
             DownloadErrorEventArgs e = null;
-            int resultado = 0;
             lock (descargaLock)
             {
                 if (state == 0)
@@ -411,19 +426,10 @@ namespace launcherUpdate.Downloader
 
                 this.totalBytesDownloaded = 0;
 
-                resultado = asignarDescargador();
-
-                // Slots are filled one call at a time until no slot is free or nothing is pending.
-                while (resultado >= 0)
-                {
-                    resultado = asignarDescargador();
-                }
-
                 // Completion is raised here only when the queue drained at once, for example when
                 // every file was already on disk. Otherwise it comes from
                 // downloader_OnDownloadComplete.
-                if (resultado == -4)
-                    filesDownloadCompleted();
+                asignarDescargadores();
 
             }
             else
@@ -476,13 +482,7 @@ namespace launcherUpdate.Downloader
                     filesToDownloadList[i].State = 0;
                 }
 
-                int descargador_retorno = asignarDescargador();
-                while (descargador_retorno >= 0)
-                {
-                    descargador_retorno = asignarDescargador();
-                }
-                if (descargador_retorno == -4)
-                    filesDownloadCompleted();
+                asignarDescargadores();
 
             }
         }
@@ -713,14 +713,7 @@ namespace launcherUpdate.Downloader
             this.numDownloadedFiles++;
 
             Application.DoEvents();
-            int resultado = asignarDescargador();
-            while (resultado >= 0)
-            {
-                resultado = asignarDescargador();
-            }
-
-            if (resultado == -4)
-                filesDownloadCompleted();
+            asignarDescargadores();
 
         }
 
@@ -826,14 +819,7 @@ namespace launcherUpdate.Downloader
             ev.Description = e.Description;
             this.OnResumableDownloadError(ev);
 
-            int resultado = asignarDescargador();
-            while (resultado >= 0)
-            {
-                resultado = asignarDescargador();
-            }
-
-            if (resultado == -4)
-                filesDownloadCompleted();
+            asignarDescargadores();
         }
 
         private void downloader_OnBytesReceived(object sender, ResumableDownloadProgressEventArgs e)
@@ -878,7 +864,6 @@ namespace launcherUpdate.Downloader
         public void clearFilesList()
         {
             this.filesToDownloadList.Clear();
-            this.filesToDownloadList = new List<FileToDownloadClass>();
             this.calculatedTotalBytesToDownload = 0;
             this.bytesCorrectedFromBigFile = 0;
         }
