@@ -139,7 +139,7 @@ namespace launcherUpdate
             this.Name = "FormUpdater";
             this.Text = "RALMETEC Updater";
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.FormUpdater_FormClosed);
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.FormUpdater_Load);
             ((System.ComponentModel.ISupportInitialize)(this.pbRALMETECLogo)).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();

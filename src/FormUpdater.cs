@@ -33,7 +33,7 @@ namespace launcherUpdate
         static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
         WebClient launcherJsonStringDownloader;
         WebClient actionNotificationStringAsyncDownloader;
-        WebClient lanucherUpdateJsonStringAsyncDownloader;
+        WebClient launcherUpdateJsonStringAsyncDownloader;
         WebClientEx launcherUpdateInstallerDownloader;
         int actionNotificationStringAsyncDownloaderState = 0;
         int downloadThreadsNumber = 5;
@@ -143,13 +143,13 @@ namespace launcherUpdate
 
         private void downloadLauncherUpdateJsonStringAsync(String url)
         {
-            if (lanucherUpdateJsonStringAsyncDownloader == null)
+            if (launcherUpdateJsonStringAsyncDownloader == null)
             {
-                lanucherUpdateJsonStringAsyncDownloader = new WebClient();
-                lanucherUpdateJsonStringAsyncDownloader.DownloadStringCompleted += new DownloadStringCompletedEventHandler(downloadLauncherUpdateJsonStringAsync_Completed);
+                launcherUpdateJsonStringAsyncDownloader = new WebClient();
+                launcherUpdateJsonStringAsyncDownloader.DownloadStringCompleted += new DownloadStringCompletedEventHandler(downloadLauncherUpdateJsonStringAsync_Completed);
             }
-            lanucherUpdateJsonStringAsyncDownloader.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
-            lanucherUpdateJsonStringAsyncDownloader.DownloadStringAsync(new System.Uri(url));
+            launcherUpdateJsonStringAsyncDownloader.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
+            launcherUpdateJsonStringAsyncDownloader.DownloadStringAsync(new System.Uri(url));
         }
 
         private void downloadLauncherUpdateInstaller(String url)
@@ -343,9 +343,9 @@ namespace launcherUpdate
             return name + "," + os.ServicePack;
         }
 
-        private void showMessageAndCloseUpdater(string text, string tittle)
+        private void showMessageAndCloseUpdater(string text, string title)
         {
-            MessageBox.Show(text, tittle, MessageBoxButtons.OK);
+            MessageBox.Show(text, title, MessageBoxButtons.OK);
             closeUpdater();
         }
 
@@ -1075,7 +1075,7 @@ namespace launcherUpdate
             try
 
             {
-                gameJson = JsonConvertion.converJsonStringToClass(json, currentJsonVersion, ref numRetries, ref compilationDate);
+                gameJson = JsonConvertion.convertJsonStringToClass(json, currentJsonVersion, ref numRetries, ref compilationDate);
             }
             catch (Exception ex)
             {
@@ -1865,7 +1865,7 @@ namespace launcherUpdate
             }
             return isDebug;
         }
-        private void Form1_Load(object sender, EventArgs e)
+        private void FormUpdater_Load(object sender, EventArgs e)
         {
             // Moves the window to the center
             CenterToScreen();

@@ -14,7 +14,7 @@ namespace launcherUpdate
     /// currentJsonVersion, or none, is read as GameJsonClass00 and counted in numRetries.
     /// compilationDate takes the JSON's "compilation_date" when it has one.
     /// </summary>
-    public static GameJsonClass converJsonStringToClass(string json, string currentJsonVersion, ref int numRetries, ref string compilationDate)
+    public static GameJsonClass convertJsonStringToClass(string json, string currentJsonVersion, ref int numRetries, ref string compilationDate)
     {
       JObject data = JsonConvert.DeserializeObject<JObject>(json);
       if (data == null)

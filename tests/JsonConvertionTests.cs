@@ -16,8 +16,8 @@ namespace launcherUpdate.Tests
             int retriesCurrent = 0, retriesOld = 0;
             string dateCurrent = "", dateOld = "";
 
-            GameJsonClass current = JsonConvertion.converJsonStringToClass("{\"json_version\": \"1.0\", " + Release + "}", "1.0", ref retriesCurrent, ref dateCurrent);
-            GameJsonClass old = JsonConvertion.converJsonStringToClass("{" + Release + "}", "1.0", ref retriesOld, ref dateOld);
+            GameJsonClass current = JsonConvertion.convertJsonStringToClass("{\"json_version\": \"1.0\", " + Release + "}", "1.0", ref retriesCurrent, ref dateCurrent);
+            GameJsonClass old = JsonConvertion.convertJsonStringToClass("{" + Release + "}", "1.0", ref retriesOld, ref dateOld);
 
             Assert.Equal(JsonConvert.SerializeObject(current), JsonConvert.SerializeObject(old));
             Assert.Equal("1.0", old.json_version);
@@ -32,7 +32,7 @@ namespace launcherUpdate.Tests
             int retries = 0;
             string date = "";
 
-            Assert.ThrowsAny<JsonException>(() => JsonConvertion.converJsonStringToClass("<html>Not found</html>", "1.0", ref retries, ref date));
+            Assert.ThrowsAny<JsonException>(() => JsonConvertion.convertJsonStringToClass("<html>Not found</html>", "1.0", ref retries, ref date));
         }
     }
 }

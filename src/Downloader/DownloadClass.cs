@@ -144,7 +144,7 @@ namespace launcherUpdate.Downloader
                             if (downloaders[i] != null)
                                 return -3;
                         }
-                        sendMulipleDownloadEvent();
+                        sendMultipleDownloadEvent();
                         return -4;
                     }
                     else
@@ -190,7 +190,7 @@ namespace launcherUpdate.Downloader
 
 
                                     int descargador_retorno;
-                                    double localFileSize1 = 0;
+                                    double localFileSize = 0;
                                     // The download call is skipped and the error goes through the
                                     // same path as a downloader failure (code 9), so the file
                                     // still counts as processed.
@@ -202,11 +202,11 @@ namespace launcherUpdate.Downloader
                                     }
                                     else if (fichero.FirstByteToDownload == -1)
                                     {
-                                        descargador_retorno = downloaders[i].descargar(fichero.Url, this.DownloadDirectory + sLocalFileNameAux, fichero.FileSize, i, fichero.Resume, ref localFileSize1, ref errorNum, ref errorDescription);
+                                        descargador_retorno = downloaders[i].descargar(fichero.Url, this.DownloadDirectory + sLocalFileNameAux, fichero.FileSize, i, fichero.Resume, ref localFileSize, ref errorNum, ref errorDescription);
                                     }
                                     else
                                     {
-                                        descargador_retorno = downloaders[i].descargarEx(fichero.Url, this.DownloadDirectory + sLocalFileNameAux, fichero.FileSize, i, fichero.FirstByteToDownload, fichero.LastByteToDownload, fichero.Resume, ref localFileSize1, ref errorNum, ref errorDescription);
+                                        descargador_retorno = downloaders[i].descargarEx(fichero.Url, this.DownloadDirectory + sLocalFileNameAux, fichero.FileSize, i, fichero.FirstByteToDownload, fichero.LastByteToDownload, fichero.Resume, ref localFileSize, ref errorNum, ref errorDescription);
                                     }
 
                                     // 0 means nothing was started. The slot is freed and the file
@@ -226,11 +226,11 @@ namespace launcherUpdate.Downloader
                                     {
                                         this.liberarDescargador(i);
                                         this.numDownloadedFiles++;
-                                        sendMultipleEventsForExistingDownload(localFileSize1);
+                                        sendMultipleEventsForExistingDownload(localFileSize);
                                     }
                                     else if (descargador_retorno == 3)
                                     {
-                                        sendMultipleEventsForExistingDownload(localFileSize1);
+                                        sendMultipleEventsForExistingDownload(localFileSize);
                                         iResultado = 1;
                                     }
                                     else if (descargador_retorno == 9)
@@ -277,7 +277,7 @@ namespace launcherUpdate.Downloader
         /// Sends the bytes gathered from files already on disk as one progress event flagged
         /// isCache, then zeroes the gathered amount. Nothing is sent when the amount is 0.
         /// </summary>
-        private void sendMulipleDownloadEvent()
+        private void sendMultipleDownloadEvent()
         {
             if (multipleEventsBytesDownloaded != 0)
             {
@@ -312,7 +312,7 @@ namespace launcherUpdate.Downloader
                     sendEvent = true;
                 }
                 if (sendEvent)
-                    sendMulipleDownloadEvent();
+                    sendMultipleDownloadEvent();
 
             }
 
