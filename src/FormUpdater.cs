@@ -638,7 +638,7 @@ namespace launcherUpdate
 
         private void showLauncher(string launcherExeName, GameJsonClass installedGameJson)
         {
-            launcherExeName = Path.GetFileNameWithoutExtension(launcherExeName).ToString();
+            launcherExeName = Path.GetFileNameWithoutExtension(launcherExeName);
             Process launcherProcess = Process.GetProcessesByName(launcherExeName).FirstOrDefault();
             if (launcherProcess != null)
             {
@@ -960,7 +960,7 @@ namespace launcherUpdate
 
         private String getContactSupportString()
         {
-            return launcherUpdate.lang.StringResources.contactSupport.Replace("#SUPPORTURL#", "http://support.example").ToString();
+            return launcherUpdate.lang.StringResources.contactSupport.Replace("#SUPPORTURL#", "http://support.example");
 
         }
 
@@ -1112,7 +1112,7 @@ namespace launcherUpdate
                         // Get g_launcher.exe information from db
                         installedGameJson = database_GetLauncherInfo(0, 0);
                         downloader = new DownloadClass(downloadThreadsNumber);
-                        newInstallation = false; ;
+                        newInstallation = false;
                         if (installedGameJson == null)
                         {
                             newInstallation = true;
@@ -1424,7 +1424,7 @@ namespace launcherUpdate
             totalDownloadedBytes += e.BytesDownloaded;
 
             int downloadProgress;
-            downloadProgress = (int)(totalDownloadedBytes * 100 / (e.TotalBytesToDownload)); // Real 
+            downloadProgress = (int)(totalDownloadedBytes * 100 / e.TotalBytesToDownload); // Real 
 
             changeProgressBar(downloadProgress);
 
@@ -1551,7 +1551,7 @@ namespace launcherUpdate
                 {
                     if (gameJson.release_uncommon.b0.files != null)
                     {
-                        aux = (double)0;
+                        aux = 0;
                         getNewInstallReleaseFilesList(gameJson.release_uncommon.b0.files, filesToDownload, ref filesCount, ref aux);
                         totalBytesAdded = totalBytesAdded + aux;
                     }
@@ -1564,7 +1564,7 @@ namespace launcherUpdate
                     {
                         if (gameJson.release_uncommon.b64.files != null)
                         {
-                            aux = (double)0;
+                            aux = 0;
                             getNewInstallReleaseFilesList(gameJson.release_uncommon.b64.files, filesToDownload, ref filesCount, ref aux);
                             totalBytesAdded = totalBytesAdded + aux;
                         }
@@ -1577,7 +1577,7 @@ namespace launcherUpdate
                     {
                         if (gameJson.release_uncommon.b32.files != null)
                         {
-                            aux = (double)0;
+                            aux = 0;
                             getNewInstallReleaseFilesList(gameJson.release_uncommon.b32.files, filesToDownload, ref filesCount, ref aux);
                             totalBytesAdded = totalBytesAdded + aux;
                         }
@@ -1680,7 +1680,7 @@ namespace launcherUpdate
                                 installedFiles = new List<GameJsonClass.ReleaseFile>();
                             }
 
-                            aux = (double)0;
+                            aux = 0;
                             getUpdatedInstallReleaseFilesList(gameJson.release_uncommon.b64.files, installedFiles, installedJson.install_directory, filesToDownload, ref filesCount, ref aux);
                             totalBytesAdded = totalBytesAdded + aux;
                         }
@@ -1707,7 +1707,7 @@ namespace launcherUpdate
                                 installedFiles = new List<GameJsonClass.ReleaseFile>();
                             }
 
-                            aux = (double)0;
+                            aux = 0;
                             getUpdatedInstallReleaseFilesList(gameJson.release_uncommon.b32.files, installedFiles, installedJson.install_directory, filesToDownload, ref filesCount, ref aux);
                             totalBytesAdded = totalBytesAdded + aux;
                         }
@@ -1770,9 +1770,8 @@ namespace launcherUpdate
             {
                 if (currentRule.IdentityReference.Value.Equals(windowsUser, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    FileSystemAccessRule rule = (FileSystemAccessRule)currentRule;
-                    FileSystemRights fileSystemRights = rule.FileSystemRights;
-                    if (((fileSystemRights & FileSystemRights.WriteData) > 0) && (rule.AccessControlType != AccessControlType.Deny))
+                    FileSystemRights fileSystemRights = currentRule.FileSystemRights;
+                    if (((fileSystemRights & FileSystemRights.WriteData) > 0) && (currentRule.AccessControlType != AccessControlType.Deny))
                     {
                         return true;
                     }

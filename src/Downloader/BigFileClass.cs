@@ -61,7 +61,7 @@ namespace launcherUpdate.Downloader
       this.parts = 0;
       this.state = 0;
       this.fileId = -1;
-      (this.bigFilePartMaximumLength) = bigFilePartMaximumLengthParam;
+      this.bigFilePartMaximumLength = bigFilePartMaximumLengthParam;
     }
 
     public BigFileClass(int fileIdParam, string localFileParam, int partsParam, double bigFilePartMaximumLengthParam)
@@ -70,7 +70,7 @@ namespace launcherUpdate.Downloader
       this.parts = partsParam;
       this.state = 0;
       this.fileId = fileIdParam;
-      (this.bigFilePartMaximumLength) = bigFilePartMaximumLengthParam;
+      this.bigFilePartMaximumLength = bigFilePartMaximumLengthParam;
     }
 
     protected virtual void OnFileJoinerProgress(PartialJoinEventArgs e)
@@ -237,7 +237,7 @@ namespace launcherUpdate.Downloader
       double fileSize = -1;
       try
       {
-        fileSize = (double)(new FileInfo(filePath).Length);
+        fileSize = new FileInfo(filePath).Length;
       }
       catch (Exception)
       {
@@ -263,7 +263,7 @@ namespace launcherUpdate.Downloader
 
       if (File.Exists(localFile))
       {
-        double fileLength = (double)getLocalFileSize(localFile);
+        double fileLength = getLocalFileSize(localFile);
         lastFileLength = fileLength % bigFilePartMaximumLength;
         newPartNumber = (int)((fileLength - lastFileLength) / bigFilePartMaximumLength) + 1;
         // A zero remainder means the last part was joined whole, so the loop starts at
@@ -282,7 +282,7 @@ namespace launcherUpdate.Downloader
             // 559 marks a failure while resuming a partial part, and 550 marks a failure in a
             // full-part join.
             eventError.ErrorId = 559;
-            eventError.Description = e.Message.ToString();
+            eventError.Description = e.Message;
             OnFileJoinerError(eventError);
             this.state = 9;
             return;
@@ -335,7 +335,7 @@ namespace launcherUpdate.Downloader
           JoinErrorEventArgs eventError = new JoinErrorEventArgs();
           eventError.FileId = fileId;
           eventError.ErrorId = 550;
-          eventError.Description = e.Message.ToString();
+          eventError.Description = e.Message;
           OnFileJoinerError(eventError);
           this.state = 9;
           return;

@@ -912,7 +912,7 @@ namespace launcherUpdate.Downloader
             double FirstByteToDownload;
             double LastByteToDownload;
             double PartLength;
-            int PartsNumber = Decimal.ToInt32(Math.Ceiling(((decimal)(fileSize / bigFilePartMaximumLength))));
+            int PartsNumber = Decimal.ToInt32(Math.Ceiling((decimal)(fileSize / bigFilePartMaximumLength)));
             // Joining N parts takes N - 1 appends, and this count is the total shown in join
             // progress events.
             filesToJoin += PartsNumber - 1;
