@@ -417,8 +417,7 @@ namespace launcherUpdate
                     actionNot.errorCount++;
 
                     string encData = encodeLauncherInfoString(actionNot.data);
-                    String url = launcherInfoUrl;
-                    this.downloadActionNotificationStringAsync(url, "p=" + encData, actionNot.id);
+                    this.downloadActionNotificationStringAsync(launcherInfoUrl, "p=" + encData, actionNot.id);
                 }
             }
             else
@@ -468,14 +467,12 @@ namespace launcherUpdate
             // Send first pending Action
             pendingAction.state = 6; //Started
             string encData = encodeLauncherInfoString(pendingAction.data);
-            String url = launcherInfoUrl;
-            this.downloadActionNotificationStringAsync(url, "p=" + encData, pendingAction.id);
+            this.downloadActionNotificationStringAsync(launcherInfoUrl, "p=" + encData, pendingAction.id);
         }
 
         private String encodeLauncherInfoString(String Data)
         {
-            String encData = HttpUtility.UrlEncode(encrypt(Data, "ENCRYPTION_KEY_PLACEHOLDER", "IV_PLACEHOLDER"));
-            return encData;
+            return HttpUtility.UrlEncode(encrypt(Data, "ENCRYPTION_KEY_PLACEHOLDER", "IV_PLACEHOLDER"));
         }
 
         private void createActionNotification(string Data)
@@ -1179,10 +1176,7 @@ namespace launcherUpdate
                         }
                         else
                         {
-                            string relJ = gameJson.release;
-                            string relI = installedGameJson.release;
-
-                            if ((relJ == relI) && (installedGameJson.state == 2))
+                            if ((gameJson.release == installedGameJson.release) && (installedGameJson.state == 2))
                             {
                                 if (isLauncherExecuted(strFileName))
                                 {
@@ -1590,13 +1584,11 @@ namespace launcherUpdate
         private int getNewInstallFilesList(GameJsonClass gameJson, List<GameJsonClass.ReleaseFile> filesToDownloadList, ref double totalBytesAdded)
         {
             Double totalBytesAddedUncommon = 0;
-            double releaseSize;
             int filesCount = 0;
             getNewInstallReleaseFilesList(gameJson.release_files, filesToDownloadList, ref filesCount, ref totalBytesAdded);
 
             getNewUncommonFilesList(gameJson, filesToDownloadList, ref filesCount, ref totalBytesAddedUncommon);
             totalBytesAdded = totalBytesAdded + totalBytesAddedUncommon;
-            releaseSize = System.Convert.ToDouble(gameJson.release_size);
             return filesCount;
         }
 
@@ -1912,10 +1904,9 @@ namespace launcherUpdate
 
         private void downloadLauncherJson()
         {
-            String jsonLauncherUrl = launcherUrl;
             showMessage(launcherUpdate.lang.StringResources.checkingVersion);
 
-            downloadLauncherJsonStringAsync(jsonLauncherUrl);
+            downloadLauncherJsonStringAsync(launcherUrl);
         }
 
         private void downloadLauncherUpdateJson()

@@ -112,7 +112,6 @@ namespace launcherUpdate.Downloader
     void JoinFiles(string file1, string file2)
     {
       BinaryWriter bw;
-      FileInfo f2 = new FileInfo(file2);
 
       if (file2.Length == 0)
         return;
@@ -166,8 +165,6 @@ namespace launcherUpdate.Downloader
         JoinFiles(file1, file2);
         return;
       }
-
-      FileInfo f2 = new FileInfo(file2);
 
       if (file2.Length == 0)
         return;

@@ -172,13 +172,12 @@ namespace launcherUpdate.Downloader
                                     else
                                         fichero = filesToProcess.First();
 
-                                    var destinationFileAuxInterna = fichero.LocalFile;
                                     // The file is marked taken before the download call, so a
                                     // progress or completion event raised during the call cannot
                                     // pick it again.
                                     fichero.State = 1;
                                     iResultado = 0;
-                                    string sLocalFileNameAux = destinationFileAuxInterna.Replace("/", @"\");
+                                    string sLocalFileNameAux = fichero.LocalFile.Replace("/", @"\");
 
                                     // Drops a leading backslash only when the directory already
                                     // ends in one, so "dir\" + "\a.bin" becomes "dir\a.bin" and
@@ -411,8 +410,7 @@ namespace launcherUpdate.Downloader
                 }
 
                 string nombreFichero = "";
-                var resultado_comprobacion = comprobarFicheros(ref nombreFichero);
-                if (resultado_comprobacion != 0)
+                if (comprobarFicheros(ref nombreFichero) != 0)
                 {
                     e = new DownloadErrorEventArgs();
                     e.ErrorId = 101;
@@ -708,8 +706,7 @@ namespace launcherUpdate.Downloader
         /// </summary>
         private void downloader_OnDownloadComplete(object sender, ResumableDownloadCompletedEventArgs e)
         {
-            int iDownloadId = e.DownloadId;
-            liberarDescargador(iDownloadId);
+            liberarDescargador(e.DownloadId);
             this.numDownloadedFiles++;
 
             Application.DoEvents();
@@ -812,8 +809,7 @@ namespace launcherUpdate.Downloader
         private void downloader_OnDownloadError(object sender, ResumableDownloadErrorEventArgs e)
         {
 
-            int iDownloadId = e.DownloadId;
-            liberarDescargador(iDownloadId);
+            liberarDescargador(e.DownloadId);
             DownloadErrorEventArgs ev = new DownloadErrorEventArgs();
             ev.ErrorId = e.ErrorId;
             ev.Description = e.Description;
@@ -824,16 +820,14 @@ namespace launcherUpdate.Downloader
 
         private void downloader_OnBytesReceived(object sender, ResumableDownloadProgressEventArgs e)
         {
-            string fileName = e.FileName;
-            double newBytesDownloaded = e.BytesDownloaded;
-            totalBytesDownloaded = totalBytesDownloaded + newBytesDownloaded;
+            totalBytesDownloaded = totalBytesDownloaded + e.BytesDownloaded;
 
             DownloadProgressEventArgs ev = new DownloadProgressEventArgs();
             ev.BytesDownloaded = e.BytesDownloaded;
             ev.TotalBytesDownloaded = totalBytesDownloaded;
             ev.TotalBytesToDownload = TotalBytesToDownload;
             ev.isCache = e.isCache;
-            ev.FileName = fileName;
+            ev.FileName = e.FileName;
             
             this.OnResumableDownloadProgress(ev);
 
@@ -1266,8 +1260,6 @@ namespace launcherUpdate.Downloader
             private void downloader_DownloadProgressChanged(object sender, ResumableDownloadProgressEventArgs e)
             {
                 double bytesIn = e.BytesDownloaded;
-                double totalBytes = e.TotalBytesToDownload;
-                double percentage = bytesIn / totalBytes;
 
                 double newBytesDownloaded = bytesIn - downloadedBytes;
 
